@@ -218,7 +218,12 @@ namespace invoker
 						if ( prms[i].ObjectType == typeof(EnumException) )
 						{
 							SetReturnIntoQueue( Result.Fail, ((EnumException)prms[i].Object).Message );
+							break;
 						}
+					}
+					if ( prms.Exists( p => p.ObjectType == typeof(EnumException) ) )
+					{
+						continue;
 					}
 
 					Type	type	= null;
@@ -251,10 +256,10 @@ namespace invoker
 						object obj = type_constructor.Invoke( objs );
 
 						m_objIdToObj.Add( m_objId, obj );
+						WriteLog("Created id=" + m_objId );
 
 						m_writeQueue.Write( (int)Result.Success );
 						m_writeQueue.Write( m_objId++ );
-						WriteLog("Created id=" + m_objId );
 
 						int refNum	= 0;
 						for ( int i = 0; i < prms.Count; i++ )
@@ -535,7 +540,12 @@ namespace invoker
 							if ( prms[i].ObjectType == typeof(EnumException) )
 							{
 								SetReturnIntoQueue( Result.Fail, ((EnumException)prms[i].Object).Message );
+								break;
 							}
+						}
+						if ( prms.Exists( p => p.ObjectType == typeof(EnumException) ) )
+						{
+							continue;
 						}
 
 						try
@@ -589,7 +599,12 @@ namespace invoker
 						if ( prms[i].ObjectType == typeof(EnumException) )
 						{
 							SetReturnIntoQueue( Result.Fail, ((EnumException)prms[i].Object).Message );
+							break;
 						}
+					}
+					if ( prms.Exists( p => p.ObjectType == typeof(EnumException) ) )
+					{
+						continue;
 					}
 
 					Type	type	= null;
