@@ -51,7 +51,7 @@ public sealed class Host : IDisposable
 		string command = fields[0];
 		int names = command switch
 		{
-			"#CREATE" => 2, "#DELETE" => 1, "#GETPROP" or "#SETPROP" or "#INVOKE" => 2,
+			"#DELETE" => 1, "#CREATE" or "#GETPROP" or "#SETPROP" or "#INVOKE" => 2,
 			"#INVOKES" or "#GETPROPS" or "#SETPROPS" => 3, _ => 0,
 		};
 		WriteString(command);

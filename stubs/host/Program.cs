@@ -8,13 +8,14 @@ using var host = new Host(args[0]);
 string line;
 while ((line = Console.ReadLine()) != null)
 {
-	if (line.Trim() == "")
+	string command = line.Trim();
+	if (command == "")
 	{
 		continue;
 	}
-	string reply = host.Send(line.Trim());
+	string reply = host.Send(command);
 	Console.WriteLine(reply ?? "invoker ended without a reply");
-	if (reply == null || line.Trim() == "#QUIT")
+	if (reply == null || command == "#QUIT")
 	{
 		break;
 	}
