@@ -78,8 +78,8 @@ namespace MessageQueueing
 					{
 						int k = i > 4096 ? 4096 : i;
 						CheckReturnValue(NativeMethods.ReadFile(handle, buffer, (uint)k, ref nBytesRead, IntPtr.Zero));
-						stream.Write(buffer, 0, k);
-						i -= 4096;
+						stream.Write(buffer, 0, (int)nBytesRead);
+						i -= (int)nBytesRead;
 					}
 					return stream.ToArray();
 				}

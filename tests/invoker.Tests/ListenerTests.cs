@@ -9,6 +9,7 @@ public class ListenerTests
 	static readonly string InvokerDir = typeof(ListenerTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "InvokerDir").Value;
 
 	const string Mscorlib = "mscorlib, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089";
+	const string SystemLib = "\"System, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089\"";
 
 	static Host Start(string dir = null)
 	{
@@ -61,6 +62,7 @@ public class ListenerTests
 		Assert.Equal("Success 101", host.Send("#CREATE System.Collections.ArrayList \"\" INT32:4"));
 		Assert.StartsWith("Fail ", host.Send("#CREATE System.Nope \"\""));
 		Assert.Equal("Fail Constructor with the specified arguments is not found.", host.Send("#CREATE System.Text.StringBuilder \"\" BOOL:true"));
+		Assert.Equal("Success 102", host.Send("#CREATE System.Text.StringBuilder \"\" NULL"));
 		Assert.Equal("Success STRING:abc", host.Send("#INVOKE 100 ToString"));
 	}
 
@@ -84,6 +86,9 @@ public class ListenerTests
 		Assert.Equal("Success STRING:b", host.Send("#GETPROP 100 Item INT32:0"));
 		Assert.Equal("Fail Specified property is not found.", host.Send("#GETPROP 100 Nope"));
 		Assert.Equal("Fail Specified property is not found.", host.Send("#SETPROP 100 Nope INT32:1"));
+		host.Send("#CREATE System.Collections.Specialized.NameValueCollection " + SystemLib);
+		Assert.Equal("Success OK", host.Send("#SETPROP 101 Item NULL STRING:x"));
+		Assert.Equal("Success STRING:x", host.Send("#GETPROP 101 Item NULL"));
 	}
 
 	[Fact]
@@ -107,6 +112,9 @@ public class ListenerTests
 		using Host host = Start();
 		Assert.Equal("Success INT32:1 &1=INT32:42", host.Send("#INVOKES System.Int32 \"\" TryParse STRING:42 &INT32:0"));
 		Assert.StartsWith("Fail ", host.Send("#INVOKES System.Int32 \"\" Parse STRING:x"));
+		Assert.Equal("Success INT32:1", host.Send("#INVOKES System.String \"\" IsNullOrEmpty NULL"));
+		host.Send("#CREATE System.Uri " + SystemLib + " STRING:http://x/");
+		Assert.Equal("Success INT32:1 &2=OBJECT:101:System.Uri", host.Send("#INVOKES System.Uri " + SystemLib + " TryCreate STRING:http://y/ ENUM:System.UriKind.Absolute@" + SystemLib + " &OBJECT:100"));
 		Assert.Equal("Success OK", host.Send("#SETPROPS System.Environment \"\" ExitCode INT32:3"));
 		Assert.Equal("Success INT32:3", host.Send("#GETPROPS System.Environment \"\" ExitCode"));
 		Assert.Equal("Fail Specified property is not found.", host.Send("#GETPROPS System.Environment \"\" Nope"));
@@ -130,6 +138,9 @@ public class ListenerTests
 			Assert.Equal("Success " + expected[i], host.Send("#GETPROP 100 Item INT32:" + i));
 		}
 		Assert.Equal("Success INT32:5", host.Send("#INVOKES System.Convert \"\" ToInt32 ENUM:\"System.DayOfWeek.Friday@" + Mscorlib + "\""));
+		Assert.Equal("Success INT32:-1", host.Send("#INVOKES System.Convert \"\" ToUInt32 STRING:4294967295"));
+		Assert.Equal("Success INT64:-1", host.Send("#INVOKES System.Convert \"\" ToUInt64 STRING:18446744073709551615"));
+		Assert.Equal("Success INT32:-1", host.Send("#INVOKES System.UIntPtr \"\" op_Explicit UINT32:4294967295"));
 	}
 
 	[Fact]

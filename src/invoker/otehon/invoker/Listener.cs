@@ -66,7 +66,7 @@ namespace invoker
 					switch ( passTypeId )
 					{
 					case PassTypeId.DOTNET_BYREF:	// 参照渡し
-						objectType = Type.GetType( obj.GetType().FullName+"&", true );
+						objectType = obj.GetType().MakeByRefType();
 						break;
 					case PassTypeId.DOTNET_BYVAL:	// 値渡し
 					default:
@@ -82,6 +82,11 @@ namespace invoker
 			public Type ObjectType
 			{
 				get{ return objectType; }
+			}
+			// null は値型でも参照渡しでもない型に合う
+			public bool IsNullFor( Type type )
+			{
+				return	obj == null && !type.IsValueType && !type.IsByRef;
 			}
 			public override string ToString()
 			{
@@ -114,6 +119,11 @@ namespace invoker
 				}
 
 				return	types;
+			}
+			// 引数が仮引数に合うか
+			public bool		Fits( ParameterInfo[] pis )
+			{
+				return	pis.Length == Count && Array.TrueForAll( pis, p => this[p.Position].IsNullFor( p.ParameterType ) || p.ParameterType.IsAssignableFrom( this[p.Position].ObjectType ) );
 			}
 		};
 		// パラメータ解析用例外
@@ -237,7 +247,7 @@ namespace invoker
 						continue;
 					}
 
-					ConstructorInfo	type_constructor = type.GetConstructor( prms.ToTypeArray() );
+					ConstructorInfo	type_constructor = type.GetConstructor( prms.ToTypeArray() ) ?? Array.Find( type.GetConstructors(), c => prms.Fits( c.GetParameters() ) );
 					if ( type_constructor == null )
 					{
 						if ( Program.codePage == 932 )
@@ -370,7 +380,7 @@ namespace invoker
 										bool	same	= true;
 										for ( int i = 0; i < paramCount2; i++ )
 										{
-											if ( typeParam2[i].ParameterType != typeParam[i] )
+											if ( typeParam2[i].ParameterType != typeParam[i] && !prms[i].IsNullFor( typeParam2[i].ParameterType ) )
 											{
 												same	= false;
 												break;
@@ -474,7 +484,7 @@ namespace invoker
 										bool	same	= true;
 										for ( int i = 0; i < paramCount2; i++ )
 										{
-											if ( typeParam2[i].ParameterType != typeParam[i] )
+											if ( typeParam2[i].ParameterType != typeParam[i] && !prms[i].IsNullFor( typeParam2[i].ParameterType ) )
 											{
 												same	= false;
 												break;
@@ -717,7 +727,7 @@ namespace invoker
 									bool	same	= true;
 									for ( int i = 0; i < paramCount2; i++ )
 									{
-										if ( typeParam2[i].ParameterType != typeParam[i] )
+										if ( typeParam2[i].ParameterType != typeParam[i] && !prms[i].IsNullFor( typeParam2[i].ParameterType ) )
 										{
 											same	= false;
 											break;
@@ -825,7 +835,7 @@ namespace invoker
 									bool	same	= true;
 									for ( int i = 0; i < paramCount2; i++ )
 									{
-										if ( typeParam2[i].ParameterType != typeParam[i] )
+										if ( typeParam2[i].ParameterType != typeParam[i] && !prms[i].IsNullFor( typeParam2[i].ParameterType ) )
 										{
 											same	= false;
 											break;
@@ -1023,7 +1033,7 @@ namespace invoker
 				type = obj.GetType();
 			}
 
-			MethodInfo method = type.GetMethod( methodName, parameters.ToTypeArray() );
+			MethodInfo method = type.GetMethod( methodName, parameters.ToTypeArray() ) ?? Array.Find( type.GetMethods(), m => m.Name == methodName && parameters.Fits( m.GetParameters() ) );
 			if ( method == null )
 			{
 				if ( Program.codePage == 932 )
@@ -1125,7 +1135,7 @@ namespace invoker
 
 				try
 				{
-					val	= Convert.ToInt32( obj );
+					val	= oType == typeof(uint) ? unchecked( (int)(uint)obj ) : Convert.ToInt32( obj );
 				}
 				catch
 				{
@@ -1139,7 +1149,7 @@ namespace invoker
 
 				try
 				{
-					val = Convert.ToInt64( obj );
+					val = oType == typeof(UInt64) ? unchecked( (Int64)(UInt64)obj ) : Convert.ToInt64( obj );
 				}
 				catch
 				{
@@ -1159,7 +1169,7 @@ namespace invoker
 
 				try
 				{
-					val = Convert.ToInt32( ((UIntPtr)obj).ToUInt32() );
+					val = unchecked( (int)((UIntPtr)obj).ToUInt32() );
 				}
 				catch
 				{
