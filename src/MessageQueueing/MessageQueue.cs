@@ -189,12 +189,12 @@ namespace MessageQueueing
 			if(i > 4096)   
 			{
 				int position = 0;
-				byte[] death = new byte[4096];
+				byte[] buffer = new byte[4096];
 				while( i > 0 )
 				{
 					int k = i > 4096 ? 4096 : i;
-					Buffer.BlockCopy(bytes, position, death, 0, k);
-					CheckReturnValue(MessageQueueing.NativeMethods.WriteFile(handle, death,(uint) k , ref nBytesWritten , IntPtr.Zero) );
+					Buffer.BlockCopy(bytes, position, buffer, 0, k);
+					CheckReturnValue(MessageQueueing.NativeMethods.WriteFile(handle, buffer,(uint) k , ref nBytesWritten , IntPtr.Zero) );
 					position += 4096;
 					i -= 4096;
 				}

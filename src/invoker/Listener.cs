@@ -308,14 +308,14 @@ namespace invoker
 					if ( obj != null )
 					{
 						WriteLog("#DELETE id="+objId+" object="+obj );
-						IDisposable dispable	= obj as IDisposable;
-						if ( dispable != null )
+						IDisposable disposable	= obj as IDisposable;
+						if ( disposable != null )
 						{
 							// オブジェクトの破棄
 							// すでに破棄済みだった場合例外が発生するので抑止する
 							try
 							{
-								dispable.Dispose();
+								disposable.Dispose();
 							}
 							catch (System.ObjectDisposedException ode)
 							{
