@@ -138,8 +138,7 @@ namespace MessageQueueing
 		public string ReadString()
 		{
 			byte[] bytes = this.ReadByteArray();
-			string result = Encoding.Unicode.GetString(bytes, 0, bytes.Length);
-			return result;
+			return Encoding.Unicode.GetString(bytes, 0, bytes.Length);
 		}
 
 

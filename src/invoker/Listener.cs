@@ -894,8 +894,7 @@ namespace invoker
 			else
 			{
 				// アセンブリ名がある場合は、アセンブリを読んで型を探す
-				Assembly assembly		= null;
-				assembly				= LoadAssembly( libName );
+				Assembly assembly		= LoadAssembly( libName );
 				ret						= assembly.GetType( typeName, true );
 			}
 
@@ -915,11 +914,11 @@ namespace invoker
 				switch ( type )
 				{
 				case TypeId.DOTNET_INT32:
-					return	new ParamObject( (int)m_readQueue.ReadInt32(), passType );
+					return	new ParamObject( m_readQueue.ReadInt32(), passType );
 				case TypeId.DOTNET_UINT32:
 					return	new ParamObject( (uint)m_readQueue.ReadInt32(), passType );
 				case TypeId.DOTNET_BOOL:
-					return	new ParamObject( (bool)(m_readQueue.ReadInt32()!=0), passType );
+					return	new ParamObject( m_readQueue.ReadInt32()!=0, passType );
 				case TypeId.DOTNET_INT16:
 					return	new ParamObject( (short)m_readQueue.ReadInt32(), passType );
 				case TypeId.DOTNET_UINT16:
@@ -929,13 +928,13 @@ namespace invoker
 				case TypeId.DOTNET_SBYTE:
 					return	new ParamObject( (sbyte)m_readQueue.ReadInt32(), passType );
 				case TypeId.DOTNET_INT64:
-					return	new ParamObject( (Int64)m_readQueue.ReadInt64(), passType );
+					return	new ParamObject( m_readQueue.ReadInt64(), passType );
 				case TypeId.DOTNET_UINT64:
 					return	new ParamObject( (UInt64)m_readQueue.ReadInt64(), passType );
 				case TypeId.DOTNET_SINGLE:
 					return	new ParamObject( (float)m_readQueue.ReadDouble(), passType );
 				case TypeId.DOTNET_DOUBLE:
-					return	new ParamObject( (double)m_readQueue.ReadDouble(), passType );
+					return	new ParamObject( m_readQueue.ReadDouble(), passType );
 				case TypeId.DOTNET_CHAR:
 					return	new ParamObject( (char)m_readQueue.ReadInt32(), passType );
 				case TypeId.DOTNET_INTPTR:
@@ -943,7 +942,7 @@ namespace invoker
 				case TypeId.DOTNET_UINTPTR:
 					return	new ParamObject( (UIntPtr)(UInt64)m_readQueue.ReadInt32(), passType );
 				case TypeId.DOTNET_STRING:
-					return	new ParamObject( (string)m_readQueue.ReadString(), passType );
+					return	new ParamObject( m_readQueue.ReadString(), passType );
 				case TypeId.DOTNET_BYTEARY:
 					return	new ParamObject(m_readQueue.ReadByteArray(), passType );
 				case TypeId.DOTNET_VOID:
@@ -951,7 +950,7 @@ namespace invoker
 					return	new ParamObject( null, passType );
 				case TypeId.DOTNET_DATETIME:
 					System.Globalization.CultureInfo culture = new System.Globalization.CultureInfo("en-US", true);
-					return new ParamObject( DateTime.ParseExact( (string)m_readQueue.ReadString(), "yyyy/MM/dd HH:mm:ss", culture), passType  );
+					return new ParamObject( DateTime.ParseExact( m_readQueue.ReadString(), "yyyy/MM/dd HH:mm:ss", culture), passType  );
 				case TypeId.DOTNET_OBJECT:
 					int objId = m_readQueue.ReadInt32();
 					return new ParamObject(m_objIdToObj[objId], passType );
@@ -1224,7 +1223,7 @@ namespace invoker
 				}
 
 				m_writeQueue.Write( (int)TypeId.DOTNET_OBJECT );
-				m_writeQueue.Write( (int)id );
+				m_writeQueue.Write( id );
 				m_writeQueue.Write( obj.GetType().FullName );
 			}
 		}
